@@ -7,10 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
 using Resto.Front.Api.Data.Organization;
-using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Extensions;
-using Resto.Front.Api.Data.Orders.PaymentOperations;
 using Resto.Front.Api.Data.Assortment;
 using System.Threading;
 

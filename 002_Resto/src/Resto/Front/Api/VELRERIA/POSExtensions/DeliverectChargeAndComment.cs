@@ -5,20 +5,15 @@ using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Assortment;
-using Resto.Front.Api.Data.License;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Data.Quantities;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Editors;
-using Resto.Front.Api.Fiscal;
 using Resto.Front.Api.UI;
 
 using ElriRio.Extensions.Properties;
-using Resto.Front.Api.Data.Orders.PaymentOperations;
 using System.Reactive.Disposables;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Editors.Stubs;
-using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.Extensions;
 
 namespace Resto.Front.Api.VELRERIA.POSExtensions

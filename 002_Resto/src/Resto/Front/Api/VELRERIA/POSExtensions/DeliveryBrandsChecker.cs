@@ -5,7 +5,6 @@ using Resto.Front.Api.VELRERIA.POSExtensions;
 using System;
 using System.Reactive.Disposables;
 using Resto.Front.Api.Data.Organization;
-using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.UI;
 using System.Linq;

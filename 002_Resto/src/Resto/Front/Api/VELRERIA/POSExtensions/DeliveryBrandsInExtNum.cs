@@ -5,7 +5,6 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.VELRERIA.POSExtensions.Properties;
-using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 using System.Linq;
 
@@ -25,8 +24,8 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
         /// </summary>
         public DeliveryBrandsInExtNum()
         {
-            subscriptions.Add(PluginContext.Notifications.BeforeOrderBill.Subscribe(x => DeleteBrandFromExtNum(x.order, x.os)));
-            subscriptions.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(x => DeleteBrandFromExtNum(x.order, x.os)));
+            subscriptions.Add(PluginContext.Notifications.BeforeOrderBill.Subscribe(x => DeleteBrandFromExtNum(x.order, x.operations)));
+            subscriptions.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(x => DeleteBrandFromExtNum(x.order, x.operations)));
         }
 
         public DeliveryBrandsInExtNum(IOrder order, IEditSession ses)

@@ -10,7 +10,6 @@ using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.VELRERIA.POSExtensions.Properties;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Editors;
 using Resto.Front.Api.Exceptions;
@@ -39,7 +38,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             subscriptions.Add(PluginContext.Notifications.CurrentUserChanged.Subscribe(user => {currentUser = user;}));
             // The comment is captured before the cheque, and the printing callback uses it and
             // then clears it.
-            subscriptions.Add(PluginContext.Notifications.BeforeDoCheque.Subscribe(x => { discountCommentString = x.os.TryGetOrderExternalDataByKey(x.order, "Discount comment"); }));
+            subscriptions.Add(PluginContext.Notifications.BeforeDoCheque.Subscribe(x => { discountCommentString = x.operations.TryGetOrderExternalDataByKey(x.order, "Discount comment"); }));
             subscriptions.Add(PluginContext.Notifications.CashChequePrinting.Subscribe(AddBillChequeExtensions));
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
-using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;

@@ -13,7 +13,6 @@ using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using Resto.Front.Api.Editors;
-using Resto.Front.Api.OperationContexts;
 
 namespace Resto.Front.Api.VELRERIA.POSExtensions
 {
