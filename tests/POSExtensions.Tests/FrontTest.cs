@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Resto.Front.Api.StandIn;
@@ -54,5 +55,13 @@ removaltype Deliverect
         }
 
         protected static string[] On(params string[] names) => names;
+
+        protected static List<int> Occurrences(string text, string part)
+        {
+            var found = new List<int>();
+            for (int at = text.IndexOf(part); at != -1; at = text.IndexOf(part, at + 1))
+                found.Add(at);
+            return found;
+        }
     }
 }
