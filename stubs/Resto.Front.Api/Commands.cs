@@ -103,7 +103,7 @@ namespace Resto.Front.Api.StandIn
                 case "press":
                     if (!(currentScreen is OrderEditScreen screen) || !buttons.TryGetValue(Arg(1), out var button))
                         throw new InvalidOperationException($"there is no button \"{args[1]}\" on this screen");
-                    button((screen.Order, this, this));
+                    button((screen.Order.Snapshot(), this, this));
                     break;
                 case "bill":
                     Bill(Find(Arg(1)));
@@ -128,7 +128,7 @@ namespace Resto.Front.Api.StandIn
         private OrderType Type(string name) => orderTypes.Find(type => type.Name == name) ?? throw new ArgumentException($"no order type \"{name}\"");
         private Order Find(string number) => orders.Find(order => order.Number == int.Parse(number)) ?? throw new ArgumentException($"no order {number}");
         private static decimal Number(string text) => decimal.Parse(text, CultureInfo.InvariantCulture);
-        private static decimal Total(Order order) => order.Items.Where(item => !item.Deleted).Sum(item => item.Amount * item.Price);
+        private static string Total(Order order) => order.Items.Where(item => !item.Deleted).Sum(item => item.Amount * item.Price).ToString("0.##");
 
         private void NewOrder(Order order)
         {
@@ -204,7 +204,7 @@ namespace Resto.Front.Api.StandIn
         private void PrintItems(Order order)
         {
             foreach (var item in order.Items.Where(item => !item.Deleted))
-                output.WriteLine($"  {item.Product.Name} x{item.Amount} {item.Amount * item.Price}");
+                output.WriteLine($"  {item.Product.Name} x{item.Amount:0.##} {item.Amount * item.Price:0.##}");
         }
 
         private void Show(Order order)
@@ -218,7 +218,7 @@ namespace Resto.Front.Api.StandIn
             foreach (var guest in order.Guests)
                 text.Append($"\n  guest \"{guest.Name}\"");
             foreach (var item in order.Items)
-                text.Append($"\n  item \"{item.Product.Name}\"{(item is OrderCompoundItem ? " (compound)" : "")} x{item.Amount} price {item.Price}, guest \"{item.Guest?.Name}\"" +
+                text.Append($"\n  item \"{item.Product.Name}\"{(item is OrderCompoundItem ? " (compound)" : "")} x{item.Amount:0.##} price {item.Price:0.##}, guest \"{item.Guest?.Name}\"" +
                             (item.Comment != null ? $", comment \"{item.Comment.Comment}\"" : "") + (item.Deleted ? $", deleted ({item.Deletion})" : ""));
             foreach (var discount in order.AppliedDiscounts)
                 text.Append($"\n  discount \"{discount.DiscountType.Name}\"");

@@ -12,11 +12,12 @@ namespace Resto.Front.Api.StandIn
 {
     internal sealed class EditSession : IEditSession
     {
-        internal List<(Order Order, Action Apply)> Changes { get; } = new List<(Order, Action)>();
+        /// <summary>The id of the order each change is for, and the change, to be applied to the order as it is at submit.</summary>
+        internal List<(Guid OrderId, Action<Order> Apply)> Changes { get; } = new List<(Guid, Action<Order>)>();
 
         public bool HasChanges => Changes.Count > 0;
 
-        private void Record(IOrder order, Action<Order> apply) => Changes.Add(((Order)order, () => apply((Order)order)));
+        private void Record(IOrder order, Action<Order> apply) => Changes.Add((order.Id, apply));
 
         public void AddOrderExternalData(string key, string value, bool isPublic, IOrder order) => Record(order, o =>
         {

@@ -134,9 +134,9 @@ namespace Resto.Front.Api.StandIn
             while (changedOrders.Count > 0)
             {
                 var order = changedOrders.Dequeue();
-                orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order));
-                if (order is DeliveryOrder deliveryOrder)
-                    deliveryOrderChanged.OnNext(new EntityChangedEventArgs<IDeliveryOrder>(deliveryOrder));
+                orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order.Snapshot()));
+                if (order is DeliveryOrder)
+                    deliveryOrderChanged.OnNext(new EntityChangedEventArgs<IDeliveryOrder>((DeliveryOrder)order.Snapshot()));
             }
             if (shutdownRequested)
                 Stop();
@@ -147,7 +147,7 @@ namespace Resto.Front.Api.StandIn
         {
             try
             {
-                notification.OnNext((order, currentUser, this, this));
+                notification.OnNext((order.Snapshot(), currentUser, this, this));
                 return true;
             }
             catch (OperationCanceledException e)
@@ -181,11 +181,11 @@ namespace Resto.Front.Api.StandIn
         public IProductGroup TryGetParentByProductGroup(IProductGroup productGroup) => ((Named)productGroup).Parent;
         public IReadOnlyList<IOrderType> GetOrderTypes() => orderTypes;
         public IReadOnlyList<IRemovalType> GetActiveRemovalTypes() => removalTypes;
-        public IOrder TryGetOrderById(Guid orderId) => orders.FirstOrDefault(order => order.Id == orderId);
+        public IOrder TryGetOrderById(Guid orderId) => orders.FirstOrDefault(order => order.Id == orderId)?.Snapshot();
         public IReadOnlyList<IDeliveryOrder> GetDeliveryOrders(bool includeClosed) =>
-            orders.OfType<DeliveryOrder>().Where(order => includeClosed || order.Status != OrderStatus.Closed).ToList();
+            orders.OfType<DeliveryOrder>().Where(order => includeClosed || order.Status != OrderStatus.Closed).Select(order => (DeliveryOrder)order.Snapshot()).ToList();
         public string TryGetOrderExternalDataByKey(IOrder order, string key) =>
-            ((Order)order).ExternalData.Where(data => data.Key == key).Select(data => data.Value).FirstOrDefault();
+            orders.Single(o => o.Id == order.Id).ExternalData.Where(data => data.Key == key).Select(data => data.Value).FirstOrDefault();
         public void AddErrorMessage(string message, string source, TimeSpan? timeout = null) => output.WriteLine($"[error message] {source}: {message}");
         public void AddWarningMessage(string message, string source, TimeSpan? timeout = null) => output.WriteLine($"[warning message] {source}: {message}");
         public IEditSession CreateEditSession() => new EditSession();
@@ -195,8 +195,9 @@ namespace Resto.Front.Api.StandIn
         {
             foreach (var change in ((EditSession)session).Changes)
             {
-                change.Apply();
-                MarkChanged(change.Order);
+                var order = orders.Single(o => o.Id == change.OrderId);
+                change.Apply(order);
+                MarkChanged(order);
             }
         }
 
@@ -204,7 +205,7 @@ namespace Resto.Front.Api.StandIn
         {
             if (!(currentScreen is OrderEditScreen screen))
                 return false;
-            edit((screen.Order, this, this));
+            edit((screen.Order.Snapshot(), this, this));
             return true;
         }
 

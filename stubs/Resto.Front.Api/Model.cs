@@ -97,13 +97,26 @@ namespace Resto.Front.Api.StandIn
         public IOrderType OrderType { get; set; }
         public string OriginName { get; set; }
         public string ExternalNumber { get; set; }
-        public List<ITable> Tables { get; } = new List<ITable>();
-        public List<Guest> Guests { get; } = new List<Guest> { new Guest { Name = "Guest 1" } };
-        public List<OrderItem> Items { get; } = new List<OrderItem>();
-        public List<AppliedDiscount> AppliedDiscounts { get; } = new List<AppliedDiscount>();
-        public List<PaymentItem> Payments { get; } = new List<PaymentItem>();
+        public List<ITable> Tables { get; private set; } = new List<ITable>();
+        public List<Guest> Guests { get; private set; } = new List<Guest> { new Guest { Name = "Guest 1" } };
+        public List<OrderItem> Items { get; private set; } = new List<OrderItem>();
+        public List<AppliedDiscount> AppliedDiscounts { get; private set; } = new List<AppliedDiscount>();
+        public List<PaymentItem> Payments { get; private set; } = new List<PaymentItem>();
         /// <summary>Key, value and whether the data is public, in the order they were added.</summary>
-        public List<(string Key, string Value, bool IsPublic)> ExternalData { get; } = new List<(string, string, bool)>();
+        public List<(string Key, string Value, bool IsPublic)> ExternalData { get; private set; } = new List<(string, string, bool)>();
+
+        /// <summary>A copy of the order as it is now, as the host hands orders to a plugin: later edits do not change it.</summary>
+        public Order Snapshot()
+        {
+            var copy = (Order)MemberwiseClone();
+            copy.Tables = new List<ITable>(Tables);
+            copy.Guests = new List<Guest>(Guests);
+            copy.Items = new List<OrderItem>(Items);
+            copy.AppliedDiscounts = new List<AppliedDiscount>(AppliedDiscounts);
+            copy.Payments = new List<PaymentItem>(Payments);
+            copy.ExternalData = new List<(string, string, bool)>(ExternalData);
+            return copy;
+        }
 
         IReadOnlyList<ITable> IOrder.Tables => Tables;
         IReadOnlyList<IOrderGuestItem> IOrder.Guests => Guests;
