@@ -73,10 +73,7 @@ namespace Resto.Front.Api.Extensions
 
 namespace Resto.Front.Api.Exceptions
 {
-    public class AuthenticationException : Exception
-    {
-        public AuthenticationException(string message) : base(message) { }
-    }
+    public class AuthenticationException : Exception { }
 }
 
 namespace Resto.Front.Api.UI

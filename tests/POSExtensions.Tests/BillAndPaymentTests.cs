@@ -5,8 +5,6 @@ namespace POSExtensions.Tests
     /// <summary>J3, J5, J9, J12: the jobs that run when a bill is printed or the payment screen opens.</summary>
     public class BillAndPaymentTests : FrontTest
     {
-        private const string LoggedIn = Restaurant + "start\nlogin Anna\n";
-
         [Fact]
         public void J3_DiscountCommentForPickupIsAskedOnThePaymentScreen()
         {

@@ -5,8 +5,6 @@ namespace POSExtensions.Tests
     /// <summary>J10, J11, J13, J14: the jobs that run when a delivery order changes or the main menu opens.</summary>
     public class DeliveryTests : FrontTest
     {
-        private const string LoggedIn = Restaurant + "start\nlogin Anna\n";
-
         [Fact]
         public void J10_BrandIsPutBeforeTheDeliveryCommentOnce()
         {

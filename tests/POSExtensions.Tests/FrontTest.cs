@@ -35,6 +35,8 @@ ordertype ""Choose type"" DeliveryByCourier
 removaltype Deliverect
 ";
 
+        protected const string LoggedIn = Restaurant + "start\nlogin Anna\n";
+
         private static readonly string[] Switches = typeof(Settings).GetProperties()
             .Where(p => p.PropertyType == typeof(bool) && (p.Name.StartsWith("Enable") || p.Name == "DiscountCommentForDeliveryOrders" || p.Name == "RefreshOnMainMenuOpen"))
             .Select(p => p.Name).ToArray();

@@ -5,7 +5,7 @@ namespace POSExtensions.Tests
     /// <summary>J2, J4, J6, J7, J8: the jobs of a table order, from the edit screen to the cheque.</summary>
     public class TableServiceTests : FrontTest
     {
-        private const string Open = Restaurant + "start\nlogin Anna\ntable 1 Hall \"Dine in\"\nadd 1 Margherita\nedit 1\n";
+        private const string Open = LoggedIn + "table 1 Hall \"Dine in\"\nadd 1 Margherita\nedit 1\n";
 
         [Fact]
         public void J2_DiscountCommentIsAskedStoredAndDeletedWithTheDiscounts()
