@@ -180,8 +180,7 @@ namespace Resto.Front.Api.StandIn
                 order.Status = OrderStatus.Bill;
             MarkChanged(order);
             output.WriteLine($"bill: order {order.Number}");
-            PrintItems(order);
-            output.WriteLine($"  total {Total(order)}");
+            PrintItemsAndTotal(order);
         }
 
         /// <summary>Prints the cheque with the text the plugin adds after it, then closes the order.</summary>
@@ -191,8 +190,7 @@ namespace Resto.Front.Api.StandIn
                 return;
             var additions = chequePrinting.ToList().Select(handler => handler(order.Id)).Where(cheque => cheque != null).ToList();
             output.WriteLine($"cheque: order {order.Number}");
-            PrintItems(order);
-            output.WriteLine($"  total {Total(order)}");
+            PrintItemsAndTotal(order);
             foreach (var payment in order.Payments)
                 output.WriteLine($"  paid {payment.Type.Name} {payment.Sum}");
             foreach (var addition in additions.Where(cheque => cheque.AfterCheque != null))
@@ -201,10 +199,11 @@ namespace Resto.Front.Api.StandIn
             MarkChanged(order);
         }
 
-        private void PrintItems(Order order)
+        private void PrintItemsAndTotal(Order order)
         {
             foreach (var item in order.Items.Where(item => !item.Deleted))
                 output.WriteLine($"  {item.Product.Name} x{item.Amount:0.##} {item.Amount * item.Price:0.##}");
+            output.WriteLine($"  total {Total(order)}");
         }
 
         private void Show(Order order)
