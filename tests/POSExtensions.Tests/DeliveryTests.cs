@@ -20,11 +20,15 @@ namespace POSExtensions.Tests
         {
             var output = Run(LoggedIn + "delivery 1 \"Courier 30 min\" \"comment=Order #AB12. Deliverect comment: ring the bell\" Margherita\nshow 1\n" +
                              "delivery 2 \"Courier 30 min\" \"comment=Deliverect comment: 123 - no onions talabat\" Margherita\nshow 2\n" +
-                             "delivery 3 \"Courier 30 min\" Cheeseburger\nshow 3\n", On("EnableDeliveryBrandsInComment"));
+                             "delivery 3 \"Courier 30 min\" Cheeseburger\nshow 3\n" +
+                             "delivery 4 \"Courier 30 min\" \"comment=Deliverect comment: ring\" Margherita\nshow 4\n" +
+                             "delivery 5 \"Courier 30 min\" \"comment=Hi. Order #12. Deliverect comment: knock\" Margherita\nshow 5\n", On("EnableDeliveryBrandsInComment"));
 
             Assert.Contains("comment \"Pizza House - ring the bell #AB12.\"", output);
             Assert.Contains("comment \"Pizza House - no onions talabat #123.\"", output);
             Assert.Contains("comment \"Burger Barn\"", output);
+            Assert.Contains("comment \"Pizza House - ring\"", output);
+            Assert.Contains("comment \"Pizza House - knock #12.\"", output);
         }
 
         [Fact]
@@ -52,14 +56,17 @@ namespace POSExtensions.Tests
         public void J13_DeliverectItemsOfAnotherBrandAreReplacedByTheOrderBrands()
         {
             var output = Run(LoggedIn + "delivery 1 \"Courier 30 min\" Margherita \"Burger Barn charge\" @4.5 \"Burger Barn note\" \"#leave at door\"\nshow 1\n" +
-                             "delivery 2 \"Courier 30 min\" Margherita \"Pizza House charge\" @4.5\nshow 2\n",
+                             "delivery 2 \"Courier 30 min\" Margherita \"Pizza House charge\" @4.5\nshow 2\n" +
+                             "group \"Taco Town\"\nproduct Taco \"Taco Town\" Food 5\ndelivery 3 \"Courier 30 min\" Taco \"Burger Barn charge\" @4.5\nshow 3\n",
                              On("EnableDeliverectChargeAndCommentForMultiBrands"));
 
             Assert.Contains("item \"Burger Barn charge\" x1 price 4.5, guest \"Guest 1\", deleted (Deliverect: Replaced by the item of the order brand)\n" +
                             "  item \"Burger Barn note\" x1 price 0, guest \"Guest 1\", comment \"leave at door\", deleted (Deliverect: Replaced by the item of the order brand)\n" +
                             "  item \"Pizza House charge\" x1 price 4.5, guest \"Guest 1\"\n" +
                             "  item \"Pizza House note\" x1 price 0, guest \"Guest 1\", comment \"leave at door\"\n", output);
-            Assert.EndsWith("item \"Pizza House charge\" x1 price 4.5, guest \"Guest 1\"\n[INFO] Resto.Front.Api.VELRERIA.POSExtensionsPlugin stopped\n", output);
+            Assert.Contains("item \"Pizza House charge\" x1 price 4.5, guest \"Guest 1\"\n> group", output);
+            Assert.Contains("Correct Deliverect item is not found", output);
+            Assert.EndsWith("item \"Taco\" x1 price 5, guest \"Guest 1\"\n  item \"Burger Barn charge\" x1 price 4.5, guest \"Guest 1\"\n[INFO] Resto.Front.Api.VELRERIA.POSExtensionsPlugin stopped\n", output);
         }
 
         [Fact]

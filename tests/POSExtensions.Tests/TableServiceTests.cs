@@ -81,12 +81,22 @@ namespace POSExtensions.Tests
         }
 
         [Fact]
-        public void CardDigits_ASwipeGivesTheFourBeforeTheCaretAndACancelStoresEmpty()
+        public void CardDigits_ASwipeGivesTheFourBeforeTheSeparatorAndACancelStoresEmpty()
         {
-            var output = Run(Open + "pay 1 Mastercard 10\npay 1 Visa 5\ncheque 1\ncard 4111111111111111^NAME^2512\n\nshow 1\n",
+            var output = Run(Open + "pay 1 Mastercard 10\npay 1 Visa 5\npay 1 Visa 6\npay 1 Visa 7\ncheque 1\n" +
+                             "card 4111111111111111^NAME^2512\n\ncard ;5500000000000004=2512101\ncard 12^NAME\nshow 1\n",
                              On("EnableFourBankCardNumber", "EnableCardSlidingFourBankCardNumber"));
 
-            Assert.Contains("data \"Card Mastercard\" = \"1111\"\n  data \"Card Visa\" = \"\"\n", output);
+            Assert.Contains("data \"Card Mastercard\" = \"1111\"\n  data \"Card Visa\" = \"\"\n  data \"Card Visa 2\" = \"0004\"\n  data \"Card Visa 3\" = \"12\"\n", output);
+        }
+
+        [Fact]
+        public void NoUserNotificationYet_DiscountCommentAndCardDigitsAreStillStored()
+        {
+            var output = Run(Restaurant + "login Anna\nstart\ntable 1 Hall \"Dine in\"\nadd 1 Margherita\nedit 1\n" +
+                             "discount 1 Manager\nfriend of owner\npay 1 Visa 10\ncheque 1\n1234\nshow 1\n", On("EnableDiscountComment", "EnableFourBankCardNumber"));
+
+            Assert.Contains("data \"Discount comment\" = \"friend of owner\"\n  data \"Card Visa\" = \"1234\"\n", output);
         }
 
         [Fact]

@@ -172,7 +172,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                         if (viewManager.ShowYesNoPopup("Order type changing", "Are you sure you want to keep the order type - " +
                                                                              Properties.Settings.Default.NeedToChooseOrderTypeName + ".\nDispatching will be cancelled.", null, null))
                         {
-                            PluginContext.Log.Info($@"User {currentUser.Name} cancelled order type changing for the order {order.Number}");
+                            PluginContext.Log.Info($@"User {currentUser?.Name} cancelled order type changing for the order {order.Number}");
                             throw new OperationCanceledException("Dispatching has been cancelled.\nPlease Dispatch again and choose correct order type.");
                         }
                     }

@@ -45,9 +45,10 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     if (!IsCorrectDeliverectItem(order, currentChargeItemForDeletion))
                     {
                         correctChargeForAdding = LookingforCorrectDeliverectItem(order, deliverectDeliveryCharges, currentChargeItemForDeletion);
-                        // Queued for deletion even when no replacement was found. In that case the
-                        // item is deleted and nothing is added.
-                        currentChargeForDeletion = currentChargeItemForDeletion;
+                        // Queued for deletion only when a replacement was found, so the order
+                        // never loses its charge.
+                        if (correctChargeForAdding != null)
+                            currentChargeForDeletion = currentChargeItemForDeletion;
 
                     }
                 }
@@ -61,7 +62,8 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     if (!IsCorrectDeliverectItem(order, currentCommentItemForDeletion))
                     {
                         correctCommentForAdding = LookingforCorrectDeliverectItem(order, deliverectComments, currentCommentItemForDeletion);
-                        currentCommentForDeletion = currentCommentItemForDeletion;
+                        if (correctCommentForAdding != null)
+                            currentCommentForDeletion = currentCommentItemForDeletion;
                     }
                 }
             }

@@ -85,13 +85,14 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                         else
                         {
                             // Copies the external number from " #" up to and including the first
-                            // "." in the whole comment. With no " #" the start is -1, and a "."
-                            // that comes before " #" gives a negative length; either way Substring
-                            // throws.
+                            // "." after it. With no " #", or no "." after it, nothing is copied.
                             int externalNumberStartChar = deliveryOrder.Comment.IndexOf(" #");
-                            int externalNumberEndChar = deliveryOrder.Comment.IndexOf(".") + 1;
-                            string extNum = deliveryOrder.Comment.Substring(externalNumberStartChar, externalNumberEndChar - externalNumberStartChar);
-                            commentPart += extNum;
+                            int externalNumberEndChar = externalNumberStartChar == -1 ? 0 : deliveryOrder.Comment.IndexOf(".", externalNumberStartChar) + 1;
+                            if (externalNumberEndChar > 0)
+                            {
+                                string extNum = deliveryOrder.Comment.Substring(externalNumberStartChar, externalNumberEndChar - externalNumberStartChar);
+                                commentPart += extNum;
+                            }
                         }
 
                         deliveryComment = brandName + " - " + commentPart;

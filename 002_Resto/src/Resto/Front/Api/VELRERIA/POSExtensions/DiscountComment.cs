@@ -58,9 +58,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 if (discountComment != null)
                 {
                     PluginContext.Operations.TryEditCurrentOrder((x) => x.os.DeleteOrderExternalData("Discount comment", x.order, x.os.GetDefaultCredentials()));
-                    // currentUser is null until CurrentUserChanged fires, and then this line
-                    // throws.
-                    PluginContext.Log.Info($"Discount comment has been deleted because all discounts were deleted from the order {order.Number} by {currentUser.Name}.");
+                    // currentUser is null until CurrentUserChanged fires, and the log then names no
+                    // user.
+                    PluginContext.Log.Info($"Discount comment has been deleted because all discounts were deleted from the order {order.Number} by {currentUser?.Name}.");
                 }
             }
             else if (discountComment == null)
@@ -97,7 +97,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 if (discountComment != null)
                 {
                     ses.DeleteOrderExternalData("Discount comment", order);
-                    PluginContext.Log.Info($"Discount comment has been deleted because all discounts were deleted from the order {order.Number} by {currentUser.Name}.");
+                    PluginContext.Log.Info($"Discount comment has been deleted because all discounts were deleted from the order {order.Number} by {currentUser?.Name}.");
                 }
             }
             else if (discountComment == null)
@@ -215,11 +215,11 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     {
                         if (order != null)
                         {
-                            PluginContext.Log.Info($"User {currentUser.Name} cancelled entering discount comment for the order {order.Number}");
+                            PluginContext.Log.Info($"User {currentUser?.Name} cancelled entering discount comment for the order {order.Number}");
                         }
                         else
                         {
-                            PluginContext.Log.Info($"User {currentUser.Name} cancelled entering discount comment for undefined order");
+                            PluginContext.Log.Info($"User {currentUser?.Name} cancelled entering discount comment for undefined order");
                         }
 
                         if (!Settings.Default.MandatoryDiscountComment)
@@ -235,11 +235,11 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     {
                         if (order != null)
                         {
-                            PluginContext.Log.Info($"User {currentUser.Name} entered discount comment \"{result}\" for the order {order.Number}");
+                            PluginContext.Log.Info($"User {currentUser?.Name} entered discount comment \"{result}\" for the order {order.Number}");
                         }
                         else
                         {
-                            PluginContext.Log.Info($"User {currentUser.Name} entered something for the order undefined order. Hm...");
+                            PluginContext.Log.Info($"User {currentUser?.Name} entered something for the order undefined order. Hm...");
                         }
                     }
                 }

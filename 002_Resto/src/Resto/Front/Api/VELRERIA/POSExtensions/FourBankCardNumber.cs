@@ -39,7 +39,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
 
             // order was already used above, so the null branch here never runs.
             string orderNumberText = order != null ? $"the order no.{order.Number}" : "undefined order";
-            string currentUserName = currentUser.Name;
+            string currentUserName = currentUser?.Name;
 
             foreach (var item in paymentItems)
             {
@@ -60,7 +60,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
 
                 // A cancelled dialog stores an empty string for that payment.
                 ses.AddOrderExternalData($"Card {paymentTypeDisplayName}", cardNumber, true, order);
-                PluginContext.Log.Info($"User {currentUser.Name} entered bank card number ***{cardNumber} in {orderNumberText}");
+                PluginContext.Log.Info($"User {currentUser?.Name} entered bank card number ***{cardNumber} in {orderNumberText}");
             }
 
         }
@@ -119,10 +119,10 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
 
         private static string GetCardNumberFromCardSlideInput(CardInputDialogResult inputData)
         {
-            // On track 2 data the four digits before "^" are taken. If "^" appears before index 4,
-            // Substring throws.
+            // On track 2 data the four digits before the field separator ("=", or "^") are taken.
+            // If it appears before index 4, the digits before it are taken.
             string result = inputData.Track2;
-            var delimiterIndex = result.IndexOf("^");
+            var delimiterIndex = result.IndexOfAny(new[] { '=', '^' });
 
             if (delimiterIndex == -1)
             {
@@ -130,7 +130,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             }
             else
             {
-                result = result.Substring(delimiterIndex - 4, 4);
+                result = result.Substring(Math.Max(0, delimiterIndex - 4), Math.Min(4, delimiterIndex));
             }
 
             return result;

@@ -116,13 +116,13 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             {
                 try
                 {
-                    // If the cast fails, firstOrderItem stays null and is still passed to the
-                    // parent lookup below.
+                    // If the cast fails, the order is taken as one with no brand.
                     firstOrderItem = ((IOrderProductItem)order.Items.Where(x => !x.Deleted).First()).Product;
                 }
                 catch (Exception e)
                 {
                     PluginContext.Log.Error(string.Format("Cannot recognize first item in the order {0} \n{1} \n{2}", order.Number, e.Message, e.StackTrace));
+                    return null;
                 }
 
             }

@@ -50,11 +50,11 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 // through this dialog.
                 if (string.IsNullOrEmpty(result))
                 {
-                    PluginContext.Log.Info("User " + currentUser.Name + " cancelled entering comment for " + orderIdentifier);
+                    PluginContext.Log.Info("User " + currentUser?.Name + " cancelled entering comment for " + orderIdentifier);
                     continue;
                 }
                 ses.AddOrderExternalData("Comment " + id, result, true, order);
-                PluginContext.Log.Info("User " + currentUser.Name + " entered comment \"" + result + "\" in " + orderIdentifier);
+                PluginContext.Log.Info("User " + currentUser?.Name + " entered comment \"" + result + "\" in " + orderIdentifier);
             }
         }
     }

@@ -33,7 +33,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions.Subscriptions
                 // closed order. Execution still continues to the dialogs below after the warning.
                 if (x.viewManager == null)
                 {
-                    PluginContext.Log.Warn($"User {currentUser.Name} clicked to \"Change payment\" button for the closed order {x.order.Number}\n" +
+                    PluginContext.Log.Warn($"User {currentUser?.Name} clicked to \"Change payment\" button for the closed order {x.order.Number}\n" +
                                            "We cannot show 4-digit popup in this scenario. Suggest client to use \"Refund\" button instead of \"Change payment\"");
                 }
 
