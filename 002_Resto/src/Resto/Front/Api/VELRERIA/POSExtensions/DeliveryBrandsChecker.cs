@@ -66,6 +66,10 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
         {
             IProduct firstItem = null;
 
+            // An order whose items are all deleted has nothing to check.
+            if (!order.Items.Any(x => !x.Deleted))
+                return;
+
             // The runtime class name decides the item kind. For compound items, the brand follows
             // the primary component's product.
             if (order.Items.Where(x => !x.Deleted).First().GetType().Name == "OrderCompoundItem")
@@ -91,7 +95,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             // Unlike the partner-item swap, a missing brand cancels the operation here.
             if (firstItemBrand == null)
             {
-                vm.ShowErrorPopup("There is the item \"" + firstItem.Name + "\" which is not belong to any brand. \nChange this item to another one from the correct brand.", null);
+                vm.ShowErrorPopup("There is the item \"" + firstItem?.Name + "\" which is not belong to any brand. \nChange this item to another one from the correct brand.", null);
                 throw new OperationCanceledException();
             }
 
@@ -116,6 +120,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     catch (Exception e)
                     {
                         PluginContext.Log.Error(string.Format("Cannot recognize an item in the order {0} \n{1} \n{2}", order.Number, e.Message, e.StackTrace));
+                        continue;
                     }
                 }
 

@@ -206,7 +206,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                         ;
                         i = Properties.Settings.Default.Attempts + 1;
                     }
-                    catch (ArgumentNullException exper)
+                    catch (Exception exper)
                     {
                         // The error is reported only after the last attempt fails. Earlier
                         // failures are silent and retried.
