@@ -72,12 +72,16 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                             }
                             else
                             {
-                                // Copies the span from the first " #" through the first "." of the
-                                // whole comment, for example " #ABC123.", and appends it.
+                                // Copies the span from the first " #" through the first "." after
+                                // it, for example " #ABC123.", and appends it; without both,
+                                // nothing is appended.
                                 int first = delOrder.Comment.IndexOf(" #");
-                                int last = delOrder.Comment.IndexOf(".") + 1;
+                                int last = first == -1 ? 0 : delOrder.Comment.IndexOf(".", first) + 1;
+                                if (last > 0)
+                                {
                                 string str2 = delOrder.Comment.Substring(first, last - first);
                                 str += str2;
+                                }
                             }
 
                             newCommentString = FirstItemBrandName + " - " + str;

@@ -18,9 +18,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
     {
         /// <summary>
         /// Filled by the CurrentUserChanged subscription and used only for log text; it is null
-        /// until the first notification.
+        /// until the first notification. Static, so the instances made per discount change read it.
         /// </summary>
-        private IUser currentUser;
+        private static IUser currentUser;
         /// <summary>
         /// Kept between BeforeDoCheque and CashChequePrinting so the comment can be added to the
         /// bill being printed.
@@ -122,8 +122,10 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             else
             {
                 // When the setting is off, the list holds the only discounts that need a comment,
-                // and one match is enough.
+                // and one match is enough; with no list, none does.
                 showDialog = false;
+                if (discountList == null)
+                    return;
                 foreach (IAppliedDiscountItem discount in order.AppliedDiscounts)
                 {
                     string orderDiscountName = discount.Discount.DiscountType.Name;

@@ -30,8 +30,8 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
 
             string orderNumberText = (order != null) ? $"the order no.{order.Number}" : $"undefined order";
 
-            // currentUser is dereferenced here, so it must not be null.
-            string currentUserName = currentUser.Name;
+            // currentUser is null until the first user notification; the logs then name no user.
+            string currentUserName = currentUser?.Name;
             foreach (var payment in matchingPayments)
             {
                 var title = ($"{payment.Type.Name} - {payment.Sum}");
@@ -47,7 +47,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
 
                 // A cancelled dialog stores an empty string under the key.
                 ses.AddOrderExternalData("Card " + paymentTypeDisplayName, enteredString, true, order);
-                PluginContext.Log.Info("User " + currentUser.Name + " entered bank card number ***" + enteredString + " in " + orderNumberText);                
+                PluginContext.Log.Info("User " + currentUser?.Name + " entered bank card number ***" + enteredString + " in " + orderNumberText);                
             }
         }
 
@@ -106,13 +106,13 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
         private static string GetCardNumberFromCardSlideInput(CardInputDialogResult inputData)
         {
             string retVal = inputData.Track2;
-            // Takes the four characters just before the first '^' in Track2; with no '^' the
-            // result is empty.
-            int indexCardNumberBeginning = retVal.IndexOf("^");
+            // Takes the four characters (or fewer, near the start) just before the first field
+            // separator ('=', or '^') in Track2; with none the result is empty.
+            int indexCardNumberBeginning = retVal.IndexOfAny(new[] { '=', '^' });
             if (indexCardNumberBeginning == -1)
                 retVal = "";
             else
-                retVal = retVal.Substring(indexCardNumberBeginning - 4, 4);
+                retVal = retVal.Substring(Math.Max(0, indexCardNumberBeginning - 4), Math.Min(4, indexCardNumberBeginning));
             return retVal;
         }
     }

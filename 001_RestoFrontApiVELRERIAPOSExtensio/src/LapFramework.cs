@@ -100,6 +100,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 {
                     PluginContext.Log.Error(string.Format("Cannot recognize first item in the order {0} \n{1} \n{2}",
                         order.Number, ex.Message, ex.StackTrace));
+                    return null;
                 }
             }
 

@@ -59,7 +59,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 if (string.IsNullOrEmpty(newComment))
                     PluginContext.Log.Info(
                         "User "
-                            + currentUser.Name
+                            + currentUser?.Name
                             + " cancelled entering comment for "
                             + str
                     );
@@ -75,7 +75,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                     );
                     PluginContext.Log.Info(
                         "User "
-                            + currentUser.Name
+                            + currentUser?.Name
                             + " entered comment \""
                             + newComment
                             + "\" in "

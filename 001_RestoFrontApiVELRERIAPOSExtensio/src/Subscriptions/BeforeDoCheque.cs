@@ -33,7 +33,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin.Subscriptions
                         // with that null value.
                         if (x.Item4 == null)
                         {
-                            PluginContext.Log.Warn($"User {currentUser.Name} clicked to \"Change payment\" button for the closed order {x.Item1.Number}\n" +
+                            PluginContext.Log.Warn($"User {currentUser?.Name} clicked to \"Change payment\" button for the closed order {x.Item1.Number}\n" +
                                 $"We cannot show 4-digit popup in this scenario. Suggest client to use \"Refund\" button instead of \"Change payment\"");
                         }
 
