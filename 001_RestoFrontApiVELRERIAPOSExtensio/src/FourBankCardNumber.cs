@@ -47,7 +47,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
 
                 // A cancelled dialog stores an empty string under the key.
                 ses.AddOrderExternalData("Card " + paymentTypeDisplayName, enteredString, true, order);
-                PluginContext.Log.Info("User " + currentUser?.Name + " entered bank card number ***" + enteredString + " in " + orderNumberText);                
+                PluginContext.Log.Info("User " + currentUserName + " entered bank card number ***" + enteredString + " in " + orderNumberText);                
             }
         }
 

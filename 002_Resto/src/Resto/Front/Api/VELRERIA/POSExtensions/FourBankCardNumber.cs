@@ -60,7 +60,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
 
                 // A cancelled dialog stores an empty string for that payment.
                 ses.AddOrderExternalData($"Card {paymentTypeDisplayName}", cardNumber, true, order);
-                PluginContext.Log.Info($"User {currentUser?.Name} entered bank card number ***{cardNumber} in {orderNumberText}");
+                PluginContext.Log.Info($"User {currentUserName} entered bank card number ***{cardNumber} in {orderNumberText}");
             }
 
         }
