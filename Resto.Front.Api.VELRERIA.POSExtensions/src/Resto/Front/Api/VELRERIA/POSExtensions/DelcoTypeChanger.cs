@@ -93,7 +93,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
         /// Offers only types with the same OrderServiceType as the current type, leaving out
         /// placeholder types. It returns only after a pick, or throws OperationCanceledException.
         /// </summary>
-        private static Resto.Front.Api.Data.Organization.IOrderType GetNewOrderType(IOperationService os, IOrder order, IViewManager viewManager, IUser currentUser, List<string> hiddenTypesList)
+        private static IOrderType GetNewOrderType(IOperationService os, IOrder order, IViewManager viewManager, IUser currentUser, List<string> hiddenTypesList)
         {
 
             IReadOnlyList<IOrderType> orderTypesList = os.GetOrderTypes();

@@ -243,14 +243,14 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             if (correctChargeForAdding != null)
             {
                 // order.Guests.First() throws if the order has no guests.
-                ses.AddOrderProductItem(1, correctChargeForAdding, order, order.Guests.First(), null, unchecked((OrderItemCourse)(-1)), price);
+                ses.AddOrderProductItem(1, correctChargeForAdding, order, order.Guests.First(), null, (OrderItemCourse)(-1), price);
             }
 
             // The replacement comment item is added at price 0, and only when the old item carried
             // a comment. That comment is then copied onto it.
             if (correctCommentForAdding != null && comment != null)
             {
-                var updatedDealItemWithComments = ses.AddOrderProductItem(1, correctCommentForAdding, order, order.Guests.First(), null, unchecked((OrderItemCourse)(-1)), 0);
+                var updatedDealItemWithComments = ses.AddOrderProductItem(1, correctCommentForAdding, order, order.Guests.First(), null, (OrderItemCourse)(-1), 0);
                 ses.ChangeOrderItemComment(comment.Comment, order, updatedDealItemWithComments);
             }
         }

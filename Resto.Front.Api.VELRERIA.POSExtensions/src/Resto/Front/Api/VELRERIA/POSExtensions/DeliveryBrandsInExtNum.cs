@@ -149,7 +149,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                                 {
                                     IEditSession ses = os.CreateEditSession();
                                     ses.AddOrderExternalData("BrandInExtNumDeleted", "True", false, order);
-                                    ses.ChangeOrderExternalNumber((string)null, order);
+                                    ses.ChangeOrderExternalNumber(null, order);
                                     os.SubmitChanges(ses, PluginContext.Operations.GetDefaultCredentials());
                                     i = Settings.Default.Attempts + 1;
                                 }

@@ -153,7 +153,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 PluginContext.Operations.AddErrorMessage(
                     firstOrderItem.Name + " is not belong to any brand. Write to iiko support about that.",
                     "LapPlugin",
-                    (TimeSpan?)null
+                    null
                 );
                 PluginContext.Log.Error(firstOrderItem.Name + " is not belong to any brand. All multi-brands must contain groups for each brand");
                 return null;

@@ -227,7 +227,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 LapFramework lf = new LapFramework();
                 // Multi-brand mode picks the bag whose top-level group has the same name as the
                 // brand of the order's first item. If no brand is found, nothing is added.
-                var brand = (IProductGroup)lf.GetFirstItemBrand(order);
+                var brand = lf.GetFirstItemBrand(order);
                 if (brand == null)
                 {
                     return;

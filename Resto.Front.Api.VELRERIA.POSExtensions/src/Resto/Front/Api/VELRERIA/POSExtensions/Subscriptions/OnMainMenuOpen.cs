@@ -51,7 +51,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions.Subscriptions
                                     }
                                     if (Default.EnableDeliveryBrandsInExtNum)
                                     {
-                                        new DeliveryBrandsInExtNum((IOrder)order, editSession);
+                                        new DeliveryBrandsInExtNum(order, editSession);
                                     }
                                     if (Default.EnableDeliverectChargeAndCommentForMultiBrands)
                                     {
@@ -73,7 +73,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions.Subscriptions
                                     // Only the final failed attempt is logged.
                                     if (i == Properties.Settings.Default.Attempts)
                                     {
-                                        PluginContext.Log.Error($"ScreenChanged #{((IOrder)order).Number} has been failed: \n {ex.Message}");
+                                        PluginContext.Log.Error($"ScreenChanged #{order.Number} has been failed: \n {ex.Message}");
                                     }
                                 }
                                 if (i < Properties.Settings.Default.Attempts)
