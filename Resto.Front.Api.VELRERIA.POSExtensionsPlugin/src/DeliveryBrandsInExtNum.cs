@@ -83,7 +83,6 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 if (attemptsCount < Settings.Default.Attempts)
                     Thread.Sleep(Settings.Default.AttemptTimeoutInMilliseconds);
             }
-            return;            
         }
 
         private void DeleteBrandFromExtNum(IOrder order, IOperationService os)

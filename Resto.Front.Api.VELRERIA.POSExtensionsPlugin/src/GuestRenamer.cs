@@ -22,9 +22,8 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 x =>
                 {                    
                     var GuestList = x.Item1.Guests.Select(guest => guest.Name).ToList();
-                    int selectedGuest = -1;
                     // A result of -1 means no guest was chosen, and nothing happens.
-                    selectedGuest = x.Item3.ShowChooserPopup("Select Guest", GuestList);
+                    int selectedGuest = x.Item3.ShowChooserPopup("Select Guest", GuestList);
                     if (selectedGuest == -1)
                         return;
 

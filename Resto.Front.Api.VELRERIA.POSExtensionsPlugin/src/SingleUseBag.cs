@@ -250,9 +250,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             // callers treat as a cancel.
             if (askingrres == null)
                 return 228420;
-            var ValueForSUBag = askingrres.First();
-
-            return ValueForSUBag;
+            return askingrres.First();
         }
 
         /// <summary>

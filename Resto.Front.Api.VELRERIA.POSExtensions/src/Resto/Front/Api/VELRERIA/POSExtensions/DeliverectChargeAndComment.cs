@@ -166,7 +166,6 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             if (firstItemBrand == null) //single-brand mode doesn't need to check the item brand
                 return null;
 
-            IProduct correctItem = null;
             foreach (IProduct item in deliverectItems)
             {
                 var parent = PluginContext.Operations.TryGetParentByProduct(item);
@@ -193,8 +192,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     if (grandParent.Name != firstItemBrand.Name)
                         continue;
 
-                    correctItem = item;
-                    return correctItem;
+                    return item;
                 }
                 else
                 {
@@ -204,13 +202,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 }
             }
 
-            if (correctItem == null)
-            {
-                IOrderProductItem orderItem = (IOrderProductItem)currentItem;
-                PluginContext.Operations.AddErrorMessage("Correct Deliverect item is not found. Please write to support about that", "LapPlugin");
-                PluginContext.Log.Error("Open order no." + order.Number + ", find first item and check its brand. Then find Deliverect item " + orderItem.Product.Name + " and check it too.");
-                return null;
-            }
+            IOrderProductItem orderItem = (IOrderProductItem)currentItem;
+            PluginContext.Operations.AddErrorMessage("Correct Deliverect item is not found. Please write to support about that", "LapPlugin");
+            PluginContext.Log.Error("Open order no." + order.Number + ", find first item and check its brand. Then find Deliverect item " + orderItem.Product.Name + " and check it too.");
             return null;
         }
 

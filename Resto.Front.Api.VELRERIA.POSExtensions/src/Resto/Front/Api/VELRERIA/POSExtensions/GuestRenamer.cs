@@ -21,8 +21,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             internalSubscriptions.Add(PluginContext.Operations.AddButtonToOrderEditScreen("Rename guest", x =>
             {
                 var list = x.order.Guests.Select(guest => guest.Name).ToList();
-                int selectedIndex = -1;
-                selectedIndex = x.vm.ShowChooserPopup("Select Guest", list);
+                int selectedIndex = x.vm.ShowChooserPopup("Select Guest", list);
                 // -1 means the chooser was cancelled.
                 if (selectedIndex == -1) return;
 

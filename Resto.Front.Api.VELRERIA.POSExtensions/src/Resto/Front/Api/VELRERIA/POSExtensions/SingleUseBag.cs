@@ -164,7 +164,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                             return true;
                         }
                     }
-                    catch (Exception e) { }
+                    catch (Exception) { }
                 }
             }
             return false;
@@ -203,7 +203,6 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     {
                         os.AddOrderProductItem(qty, bagItems.First(), order, order.Guests.First(), null,
                         os.GetDefaultCredentials());
-                        ;
                         i = Properties.Settings.Default.Attempts + 1;
                     }
                     catch (Exception exper)
@@ -259,7 +258,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                         if (root_parent_group.Name == brand.Name)
                         {
                             FinalBag = bag;
-                            break; ;
+                            break;
                         }
                     }
                     else
@@ -284,7 +283,6 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     {
                         os.AddOrderProductItem(qty, FinalBag, order, order.Guests.First(), null,
                         os.GetDefaultCredentials());
-                        ;
                         i = Properties.Settings.Default.Attempts + 1;
                     }
                     catch (Exception exper)

@@ -92,7 +92,6 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions.Subscriptions
                         }
                     }
                 }
-                return;
             }));
         }
 
