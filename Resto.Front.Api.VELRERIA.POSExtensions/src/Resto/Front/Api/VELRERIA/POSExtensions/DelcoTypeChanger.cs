@@ -118,16 +118,16 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                                 // CloudCallCenter. Orders from other origins see every candidate.
                                 if (order.OriginName == null || order.OriginName == "CloudCallCenter")
                                 {
-                                    bool is_containts_forbidden_type = false;
+                                    bool containsForbiddenType = false;
                                     foreach (string hiddenType in hiddenTypesList)
                                     {
                                         if (type.Name.ToLower().Contains(hiddenType.ToLower()))
                                         {
-                                            is_containts_forbidden_type = true;
+                                            containsForbiddenType = true;
                                             break;
                                         }
                                     }
-                                    if(!is_containts_forbidden_type)
+                                    if(!containsForbiddenType)
                                     {
                                         orderTypes.Add(type);
                                         typeNames.Add(type.Name);

@@ -217,10 +217,10 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             IOrderCookingItemComment comment = null;
             // Null when no active removal type has exactly the DeletionTypeName name.
             IRemovalType removalType = PluginContext.Operations.GetActiveRemovalTypes().FirstOrDefault(x => x.Name == Properties.Settings.Default.DeletionTypeName);
-            List<IOrderRootItem> pricedItems = new List<IOrderRootItem>();
+            List<IOrderRootItem> itemsForDeletion = new List<IOrderRootItem>();
             if (currentChargeForDeletion != null)
             {
-                pricedItems.Add(currentChargeForDeletion);
+                itemsForDeletion.Add(currentChargeForDeletion);
                 // The deleted charge's price is reused for the new charge, so the charged amount
                 // stays the same.
                 price = ((IOrderProductItem)currentChargeForDeletion).Price;
@@ -228,12 +228,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             if (currentCommentForDeletion != null)
             {
                 comment = ((IOrderProductItem)currentCommentForDeletion).Comment;
-                pricedItems.Add(currentCommentForDeletion);
+                itemsForDeletion.Add(currentCommentForDeletion);
             }
 
             // Deletion comes before adding. The price and comment the replacements need were read
             // from the deleted items above.
-            ses.DeletePrintedOrderItems(Properties.Settings.Default.DeliverectDeletionComment, WriteoffOptions.Auto(removalType), order, pricedItems);
+            ses.DeletePrintedOrderItems(Properties.Settings.Default.DeliverectDeletionComment, WriteoffOptions.Auto(removalType), order, itemsForDeletion);
             if (correctChargeForAdding != null)
             {
                 // order.Guests.First() throws if the order has no guests.

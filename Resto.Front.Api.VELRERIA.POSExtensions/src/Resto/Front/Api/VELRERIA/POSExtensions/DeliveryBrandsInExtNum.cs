@@ -101,9 +101,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 {
                     // Uses the first '|'. Skipping two characters removes "| ", so "Acme | 555"
                     // becomes "555".
-                    int pipeCarrySymbol = order.ExternalNumber.IndexOf('|');
+                    int pipeIndex = order.ExternalNumber.IndexOf('|');
 
-                    if (pipeCarrySymbol != -1)
+                    if (pipeIndex != -1)
                     {
                         string orderExtNum = order.ExternalNumber;
                         int i = 0;
@@ -116,7 +116,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                                 // half-made changes behind.
                                 IEditSession ses = os.CreateEditSession();
                                 ses.AddOrderExternalData("BrandInExtNumDeleted", "True", false, order);
-                                ses.ChangeOrderExternalNumber(orderExtNum.Substring(pipeCarrySymbol + 2), order);
+                                ses.ChangeOrderExternalNumber(orderExtNum.Substring(pipeIndex + 2), order);
                                 os.SubmitChanges(ses, PluginContext.Operations.GetDefaultCredentials());
                                 i = Settings.Default.Attempts + 1;
 

@@ -154,7 +154,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     ok = true;
                     if (discountList != null)
                     {
-                        int discQ = 0;
+                        int noCommentDiscountsCount = 0;
                         foreach (IAppliedDiscountItem discountItem in order.AppliedDiscounts)
                         {
                             string noCommentDiscountName = discountItem.Discount.DiscountType.Name;
@@ -162,12 +162,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                             {
                                 if (noCommentDiscount.ToLower() == noCommentDiscountName.ToLower())
                                 {
-                                    discQ++;   
+                                    noCommentDiscountsCount++;   
                                     break;
                                 }
                             }
                         }
-                        if (discQ == order.AppliedDiscounts.Count)
+                        if (noCommentDiscountsCount == order.AppliedDiscounts.Count)
                         {
                             ok = false;
                         }

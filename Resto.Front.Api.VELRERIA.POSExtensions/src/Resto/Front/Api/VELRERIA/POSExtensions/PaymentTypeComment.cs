@@ -41,9 +41,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 // The display name forms the external data key "Comment <type>[ n]", so two
                 // payments of the same type keep separate comments. The numbering depends on the
                 // payment order staying the same between calls.
-                var id = LapFramework.GetPaymentTypeDisplayName(payment, paymentTypeNameCounters);
+                var paymentTypeDisplayName = LapFramework.GetPaymentTypeDisplayName(payment, paymentTypeNameCounters);
                 var message = String.Format("Comment for {0} - {1}", payment.Type.Name, payment.Sum);
-                var oldComment = os.TryGetOrderExternalDataByKey(order, "Comment " + id);
+                var oldComment = os.TryGetOrderExternalDataByKey(order, "Comment " + paymentTypeDisplayName);
 
                 var result = vm.ShowKeyboard(message, oldComment, true, Int32.MaxValue, false, false, null, null);
                 // An empty result counts as a cancel, so an existing comment is never cleared
@@ -53,7 +53,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     PluginContext.Log.Info("User " + currentUser?.Name + " cancelled entering comment for " + orderIdentifier);
                     continue;
                 }
-                ses.AddOrderExternalData("Comment " + id, result, true, order);
+                ses.AddOrderExternalData("Comment " + paymentTypeDisplayName, result, true, order);
                 PluginContext.Log.Info("User " + currentUser?.Name + " entered comment \"" + result + "\" in " + orderIdentifier);
             }
         }

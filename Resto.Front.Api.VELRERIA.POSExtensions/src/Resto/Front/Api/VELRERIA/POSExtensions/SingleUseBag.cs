@@ -51,16 +51,16 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 // orderSources exactly, case-sensitive.
                 if (x.order.OriginName != null)
                 {
-                    bool check_s = false;
+                    bool allowToTrack = false;
                     foreach(var source in orderSources)
                     {
                         if (source == x.order.OriginName)
                         {
-                            check_s = true;
+                            allowToTrack = true;
                             break;
                         }
                     }
-                    if (!check_s)
+                    if (!allowToTrack)
                     {
                         PluginContext.Log.Info($"Order Source \"{x.order.OriginName}\" is not allowed for SU Bag adding");
                         return;
@@ -111,16 +111,16 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 }
                 if (x.order.OriginName != null)
                 {
-                    bool check_s = false;
+                    bool allowToTrack = false;
                     foreach (var source in orderSources)
                     {
                         if (source == x.order.OriginName)
                         {
-                            check_s = true;
+                            allowToTrack = true;
                             break;
                         }
                     }
-                    if (!check_s)
+                    if (!allowToTrack)
                     {
                         PluginContext.Log.Info($"Order Source \"{x.order.OriginName}\" is not allowed for SU Bag adding");
                         return;
@@ -152,14 +152,14 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
         /// </summary>
         bool CheckingSingleUseBag(IOrder order, List<IProduct> bagItems)
         {
-            foreach (var item in bagItems)
+            foreach (var bag in bagItems)
             {
-                foreach (var i in order.Items.Where(x => x.Deleted != true))
+                foreach (var item in order.Items.Where(x => x.Deleted != true))
                 {
                     try
                     {
-                        var it = (IOrderProductItem)i;
-                        if (item.Id == it.Product.Id)
+                        var productItem = (IOrderProductItem)item;
+                        if (bag.Id == productItem.Product.Id)
                         {
                             return true;
                         }
@@ -177,12 +177,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
         int AskingAboutSingleUseBag(IViewManager vm)
         {
             var data = new List<(string Name, int Step, int MinValue, int MaxValue)> { ("Single-use bag", 1, 0, 99) };
-            var desc = vm.ShowQuantityChangerPopup("How many single-use bags are you going to add to the order?", "Specify singe-use bags amount", 0, 99, data);
-            if (desc == null)
+            var quantities = vm.ShowQuantityChangerPopup("How many single-use bags are you going to add to the order?", "Specify singe-use bags amount", 0, 99, data);
+            if (quantities == null)
             {
                 return 228420;
             }
-            return desc.First();
+            return quantities.First();
         }
 
         /// <summary>
@@ -205,14 +205,14 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                         os.GetDefaultCredentials());
                         i = Properties.Settings.Default.Attempts + 1;
                     }
-                    catch (Exception exper)
+                    catch (Exception e)
                     {
                         // The error is reported only after the last attempt fails. Earlier
                         // failures are silent and retried.
                         if (i == Properties.Settings.Default.Attempts)
                         {
-                            PluginContext.Log.Error("Single-use bag adding Some issue occured: \n " + exper.Message + " \n" + exper.StackTrace);
-                            PluginContext.Operations.AddErrorMessage("Lap.Extensions - " + exper.Message, "LapPlugin");
+                            PluginContext.Log.Error("Single-use bag adding Some issue occured: \n " + e.Message + " \n" + e.StackTrace);
+                            PluginContext.Operations.AddErrorMessage("Lap.Extensions - " + e.Message, "LapPlugin");
                         }
                     }
                     if (i < Properties.Settings.Default.Attempts)
@@ -241,15 +241,15 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                         IProductGroup root_parent_group;
                         if(bag_parent_group != null)
                         {
-                            IProductGroup help = null;
-                            // Climbs group parents until none is left, so help ends at the root
+                            IProductGroup topParent = null;
+                            // Climbs group parents until none is left, so topParent ends at the root
                             // group. For example, bag → "Bags" → "BrandX" yields "BrandX".
                             while (bag_parent_group != null)
                             {
-                                help = bag_parent_group;
-                                bag_parent_group = os.TryGetParentByProductGroup(help);
+                                topParent = bag_parent_group;
+                                bag_parent_group = os.TryGetParentByProductGroup(topParent);
                             }
-                            root_parent_group = help;
+                            root_parent_group = topParent;
                         }
                         else
                         {
@@ -285,12 +285,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                         os.GetDefaultCredentials());
                         i = Properties.Settings.Default.Attempts + 1;
                     }
-                    catch (Exception exper)
+                    catch (Exception e)
                     {
                         if (i == Properties.Settings.Default.Attempts)
                         {
-                            PluginContext.Log.Error("Single-use bag adding Some issue occured: \n " + exper.Message + " \n" + exper.StackTrace);
-                            PluginContext.Operations.AddErrorMessage("Lap.Extensions - " + exper.Message, "LapPlugin");
+                            PluginContext.Log.Error("Single-use bag adding Some issue occured: \n " + e.Message + " \n" + e.StackTrace);
+                            PluginContext.Operations.AddErrorMessage("Lap.Extensions - " + e.Message, "LapPlugin");
                         }
                     }
                     if (i < Properties.Settings.Default.Attempts)
