@@ -58,16 +58,16 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                             // The text after the last marker is taken, so only the final marked
                             // part is rebuilt.
                             int firstIndex = delOrder.Comment.LastIndexOf(deliverect) + deliverect.Length;
-                            string str = delOrder.Comment.Substring(firstIndex);
-                            if (str.ToLower().Contains("talabat"))
+                            string commentPart = delOrder.Comment.Substring(firstIndex);
+                            if (commentPart.ToLower().Contains("talabat"))
                             {
                                 // Example: "ABC123 - no onions" becomes "no onions #ABC123.",
                                 // moving the code to the end.
-                                int index = str.IndexOf(" - ");
+                                int index = commentPart.IndexOf(" - ");
                                 if (index != -1)
                                 {
-                                String str2 = " #" + str.Substring(0, index) + ".";
-                                str = str.Substring(index + 3) + str2;
+                                String newPattern = " #" + commentPart.Substring(0, index) + ".";
+                                commentPart = commentPart.Substring(index + 3) + newPattern;
                                 }
                             }
                             else
@@ -79,12 +79,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                                 int last = first == -1 ? 0 : delOrder.Comment.IndexOf(".", first) + 1;
                                 if (last > 0)
                                 {
-                                string str2 = delOrder.Comment.Substring(first, last - first);
-                                str += str2;
+                                string extNum = delOrder.Comment.Substring(first, last - first);
+                                commentPart += extNum;
                                 }
                             }
 
-                            newCommentString = FirstItemBrandName + " - " + str;
+                            newCommentString = FirstItemBrandName + " - " + commentPart;
                         }                    
                 }
             }

@@ -99,7 +99,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                     showDialog = true;
                     if (discountList != null)
                     {
-                        int i = 0;
+                        int noCommentDiscountsCount = 0;
                         foreach (IAppliedDiscountItem discount in order.AppliedDiscounts)
                         {
                             string orderDiscountName = discount.Discount.DiscountType.Name;
@@ -107,14 +107,14 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                             {
                                 if (configDiscountName.ToLower() == orderDiscountName.ToLower())
                                 {
-                                    i++;
+                                    noCommentDiscountsCount++;
                                     break;
                                 }
                             }
                         }
                         // Counts at most one match per applied discount, so equality means every
                         // discount is in the list.
-                        if (i == order.AppliedDiscounts.Count)
+                        if (noCommentDiscountsCount == order.AppliedDiscounts.Count)
                             showDialog = false;
                     }
                 }

@@ -108,11 +108,11 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             string retVal = inputData.Track2;
             // Takes the four characters (or fewer, near the start) just before the first field
             // separator ('=', or '^') in Track2; with none the result is empty.
-            int indexCardNumberBeginning = retVal.IndexOfAny(new[] { '=', '^' });
-            if (indexCardNumberBeginning == -1)
+            int delimiterIndex = retVal.IndexOfAny(new[] { '=', '^' });
+            if (delimiterIndex == -1)
                 retVal = "";
             else
-                retVal = retVal.Substring(Math.Max(0, indexCardNumberBeginning - 4), Math.Min(4, indexCardNumberBeginning));
+                retVal = retVal.Substring(Math.Max(0, delimiterIndex - 4), Math.Min(4, delimiterIndex));
             return retVal;
         }
     }

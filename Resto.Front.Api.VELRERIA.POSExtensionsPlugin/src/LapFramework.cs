@@ -104,10 +104,10 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 }
             }
 
-            var orderName = PluginContext.Operations.TryGetParentByProduct(prod);
-            if (orderName != null)
+            var itemBrand = PluginContext.Operations.TryGetParentByProduct(prod);
+            if (itemBrand != null)
             {
-                var firstParent = PluginContext.Operations.TryGetParentByProductGroup(orderName);
+                var firstParent = PluginContext.Operations.TryGetParentByProductGroup(itemBrand);
                 if (firstParent != null)
                 {
                     IProductGroup topParent = null;
@@ -121,7 +121,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                     brand = topParent;
                 }
                 else
-                    brand = orderName;
+                    brand = itemBrand;
             }
             else
             {

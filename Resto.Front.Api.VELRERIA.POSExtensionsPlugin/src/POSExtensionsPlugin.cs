@@ -40,10 +40,10 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             // Both Deliverect category lookups run at every start, whether or not the feature is
             // on, because the main-menu and delivery-order subscriptions below always receive
             // these lists.
-            var deliverect_deliverychargecategory = lf.GetItemsByCategoryName(
+            var deliveryChargeItems = lf.GetItemsByCategoryName(
                 Settings.Default.DeliverectDeliveryChargeCategoryName.ToLower()
             );
-            var deliverect_commentcategory = lf.GetItemsByCategoryName(
+            var commentItems = lf.GetItemsByCategoryName(
                 Settings.Default.DeliverectCommentCategoryName.ToLower()
             );
 
@@ -99,12 +99,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             if (Settings.Default.EnableDelcoTypeChanger)
             {
                 // Marketing sources are only written to the log here, with their names and ids.
-                IReadOnlyList<Resto.Front.Api.Data.Brd.IMarketingSource>? mSources =
+                IReadOnlyList<Resto.Front.Api.Data.Brd.IMarketingSource>? adSources =
                     PluginContext.Operations.GetMarketingSources();
 
-                if (mSources != null)
+                if (adSources != null)
                 {
-                    foreach (var adSource in mSources)
+                    foreach (var adSource in adSources)
                     {
                         PluginContext.Log.Info(
                             "Ad - " + adSource.Name + " - " + adSource.Id
@@ -159,14 +159,14 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             if (Settings.Default.EnableSingleUseBag)
             {
                 var bagItems = lf.GetItemsByCategoryName(Settings.Default.SingleUseBagCategoryName.ToLower());
-                List<string>? osList = lf.ParseConfigStringToList(Settings.Default.SingleUseBagOrderSources, "SU Bag Order Sources");
+                List<string>? orderSources = lf.ParseConfigStringToList(Settings.Default.SingleUseBagOrderSources, "SU Bag Order Sources");
 
                 // Without any item in the bag category the feature does not start, yet it still
                 // counts as enabled.
                 if (bagItems.Count > 0)
                 {
                     // СТАРТ ДЛЯ СУ БЭГ
-                    subscriptions.Push(new SingleUseBag(bagItems, osList));
+                    subscriptions.Push(new SingleUseBag(bagItems, orderSources));
                     PluginContext.Log.Info("Single-use bag is enabled");
                 }
                 else
@@ -211,17 +211,17 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             {
                 // Each of the four branches only logs; whichever category is empty simply leaves
                 // that part of the feature idle.
-                if (deliverect_deliverychargecategory.Count == 0 && deliverect_commentcategory.Count == 0)
+                if (deliveryChargeItems.Count == 0 && commentItems.Count == 0)
                 {
                     PluginContext.Log.Warn("There are no items with category \"" + Settings.Default.DeliverectDeliveryChargeCategoryName.ToLower() + "\"");
                     PluginContext.Log.Warn("Deliverect feature for MultiBrands WILL NOT WORK AT ALL!");
                 }
-                else if (deliverect_deliverychargecategory.Count == 0 && deliverect_commentcategory.Count > 0)
+                else if (deliveryChargeItems.Count == 0 && commentItems.Count > 0)
                 {
                     PluginContext.Log.Warn("There are no items with category \"" + Settings.Default.DeliverectDeliveryChargeCategoryName.ToLower() + "\"");
                     PluginContext.Log.Info("Deliverect feature for MultiBrands is enabled for COMMENTS ONLY");
                 }
-                else if (deliverect_deliverychargecategory.Count > 0 && deliverect_commentcategory.Count == 0)
+                else if (deliveryChargeItems.Count > 0 && commentItems.Count == 0)
                 {
                     PluginContext.Log.Warn("There are no items with category \"" + Settings.Default.DeliverectCommentCategoryName.ToLower() + "\"");
                     PluginContext.Log.Info("Deliverect feature for MultiBrands is enabled for DELIVERY CHARGES ONLY");
@@ -265,12 +265,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             // Subscriptions
 
             if (Settings.Default.RefreshOnMainMenuOpen)
-                subscriptions.Push(new Subscriptions.OnMainMenuOpen(deliverect_deliverychargecategory, deliverect_commentcategory));
+                subscriptions.Push(new Subscriptions.OnMainMenuOpen(deliveryChargeItems, commentItems));
 
             // Delivery order changes are handled only on the main terminal, so the same order is
             // not processed on several terminals.
             if (hostTerminalSettings.IsMainTerminal)
-                subscriptions.Push(new Subscriptions.DeliveryOrderChanged(deliverect_deliverychargecategory, deliverect_commentcategory));
+                subscriptions.Push(new Subscriptions.DeliveryOrderChanged(deliveryChargeItems, commentItems));
 
             // Always started, whatever the settings, and it receives discountList even when that
             // list is null.

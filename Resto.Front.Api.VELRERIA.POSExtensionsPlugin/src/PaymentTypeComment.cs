@@ -23,7 +23,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             if (order.Status.ToString() == "Closed")
                 return;
 
-            var pmt = new Dictionary<string, int>();
+            var paymentTypeNameCounters = new Dictionary<string, int>();
 
             var payments = new List<IPaymentItem>();
             // Only payments whose type appears in paymentList are collected; with no match the
@@ -32,20 +32,20 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             if (payments.Count == 0)
                 return;
 
-            var str = order is { }
+            var orderIdentifier = order is { }
                 ? $"the order no.{order.Number}"
                 : "undefined order";
-            foreach (var pmtItem in payments)
+            foreach (var payment in payments)
             {
                 // The same dictionary is passed for every payment, so the display name can tell
                 // apart several payments of one type in a single order.
-                var pmtDisplay = LapFramework.GetPaymentTypeDisplayName(pmtItem, pmt);
-                var caption = $"Comment for {pmtItem.Type.Name} - {pmtItem.Sum}";
+                var paymentTypeDisplayName = LapFramework.GetPaymentTypeDisplayName(payment, paymentTypeNameCounters);
+                var caption = $"Comment for {payment.Type.Name} - {payment.Sum}";
                 // The external-data key is "Comment " plus the display name; it must match the key
                 // written below, or the previous comment would not be offered for editing.
                 var existingComment = os.TryGetOrderExternalDataByKey(
                     order,
-                    "Comment " + pmtDisplay
+                    "Comment " + paymentTypeDisplayName
                 );
                 var newComment = vm.ShowKeyboard(
                     caption,
@@ -61,14 +61,14 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                         "User "
                             + currentUser?.Name
                             + " cancelled entering comment for "
-                            + str
+                            + orderIdentifier
                     );
                 else
                 {
                     // The comment is only staged in the caller's edit session; the caller submits
                     // it together with the other changes.
                     ses.AddOrderExternalData(
-                        "Comment " + pmtDisplay,
+                        "Comment " + paymentTypeDisplayName,
                         newComment,
                         true,
                         order
@@ -79,7 +79,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                             + " entered comment \""
                             + newComment
                             + "\" in "
-                            + str
+                            + orderIdentifier
                     );
                 }
             }

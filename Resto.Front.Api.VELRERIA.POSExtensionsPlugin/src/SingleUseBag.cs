@@ -73,9 +73,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 {
                     bool allowToTrack = false;
 
-                    foreach (var os in orderSources)
+                    foreach (var source in orderSources)
                     {
-                        if (os == x.Item1.OriginName)
+                        if (source == x.Item1.OriginName)
                         {
                             allowToTrack = true;
                             break;
@@ -165,9 +165,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 {
                     bool allowToTrack = false;
 
-                    foreach (var os in orderSources)
+                    foreach (var source in orderSources)
                     {
-                        if (os == x.Item1.OriginName)
+                        if (source == x.Item1.OriginName)
                         {
                             allowToTrack = true;
                             break;
@@ -222,9 +222,9 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
                 {
                     try
                     {
-                        IOrderProductItem? product = (IOrderProductItem?)item;
+                        IOrderProductItem? productItem = (IOrderProductItem?)item;
 
-                        if (bag.Id == product.Product.Id)
+                        if (bag.Id == productItem.Product.Id)
                         {
                             return true;
                         }
@@ -245,12 +245,12 @@ namespace Resto.Front.Api.VELRERIA.POSExtensionsPlugin
             {
                 new ValueTuple<string, int, int, int>("Single-use bag", 1, 0, 99),
             };
-            var askingrres = vm.ShowQuantityChangerPopup("How many single-use bags are you going to add to the order?", "Specify singe-use bags amount", 0, 99, @params, null, null);
+            var quantities = vm.ShowQuantityChangerPopup("How many single-use bags are you going to add to the order?", "Specify singe-use bags amount", 0, 99, @params, null, null);
             // A null result means the popup was closed; it is mapped to the sentinel that the
             // callers treat as a cancel.
-            if (askingrres == null)
+            if (quantities == null)
                 return 228420;
-            return askingrres.First();
+            return quantities.First();
         }
 
         /// <summary>
