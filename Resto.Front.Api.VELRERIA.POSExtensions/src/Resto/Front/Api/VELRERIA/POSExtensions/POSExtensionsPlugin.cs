@@ -111,7 +111,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             {
                 PluginContext.Log.Info("Delco Type Changer is disabled");
             }
-            // (4bail) Asking the 4-digit bank card number
+            // (FourBankCardNumber) Asking the 4-digit bank card number
             if (Settings.Default.EnableFourBankCardNumber)
             {
                 // Nothing is subscribed here; the list is consumed by BeforeDoCheque further down.
@@ -159,7 +159,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             {
                 PluginContext.Log.Info("Single-use bag is disabled");
             }
-            // (Delivery Brands +) Delivery Brands in Comment
+            // (DeliveryBrandsInComment) Delivery Brands in Comment
             if (Settings.Default.EnableDeliveryBrandsInComment)
             {
                 PluginContext.Log.Info("Delivery Brands In Comment is enabled");
@@ -169,7 +169,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
             {
                 PluginContext.Log.Info("Delivery Brands In Comment is disabled");
             }
-            // (Delivery Brands +) Startup control inside DeliveryBrandsChecker
+            // (DeliveryBrandsChecker) Startup control inside DeliveryBrandsChecker
             if (Settings.Default.EnableDeliveryBrandsChecker)
             {
                 subscriptions.Push(new DeliveryBrandsChecker());
@@ -181,7 +181,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 PluginContext.Log.Info("Delivery Brands Checker is disabled");
             }
 
-            // (Deliverect)
+            // (DeliverectChargeAndComment)
             if (Settings.Default.EnableDeliverectChargeAndCommentForMultiBrands)
             {
                 // Both lists come from the lookups at the top. This branch only logs which half
@@ -215,7 +215,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 PluginContext.Log.Info("Deliverect Delivery Charge for MultiBrands is disabled");
             }
 
-            // (Deliverect+) creating a subscription to change cooking mode and KDS behaviour
+            // (DeliveryBrandsInExtNum) creating a subscription to change cooking mode and KDS behaviour
             if (Settings.Default.EnableDeliveryBrandsInExtNum)
             {
                 subscriptions.Push(new DeliveryBrandsInExtNum());
@@ -227,7 +227,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                 PluginContext.Log.Info("Delivery Brands On KDS is disabled");
             }
 
-            // (Payment Type Comment+) asking a comment for a payment
+            // (PaymentTypeComment) asking a comment for a payment
             if (Settings.Default.EnablePaymentTypeComment)
             {
                 listOfCommentPaymentTypes = lapFramework.ParseConfigStringToList(Settings.Default.CommentPaymentTypes, "CommentPaymentTypes");
