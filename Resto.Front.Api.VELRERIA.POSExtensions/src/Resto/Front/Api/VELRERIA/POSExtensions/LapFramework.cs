@@ -136,7 +136,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
                     IProductGroup temp = null;
                     // Walks up to the topmost group. That root group is the brand, for example
                     // Brand > Pizza > Item gives Brand.
-                    for (; parentBrand != null; )
+                    while (parentBrand != null)
                     {
                         temp = parentBrand;
                         parentBrand = PluginContext.Operations.TryGetParentByProductGroup(temp);

@@ -20,7 +20,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
         public static void ShowInputDialog(IOrder order, IOperationService os, IViewManager vm, List<string> paymentList, IEditSession ses, IUser currentUser)
         {
             // Closed orders are skipped, since no comment is collected after closing.
-            if (order.Status.ToString() == OrderStatus.Closed.ToString() )
+            if (order.Status == OrderStatus.Closed)
             {
                 return;
             }

@@ -154,7 +154,7 @@ namespace Resto.Front.Api.VELRERIA.POSExtensions
         {
             foreach (var bag in bagItems)
             {
-                foreach (var item in order.Items.Where(x => x.Deleted != true))
+                foreach (var item in order.Items.Where(x => !x.Deleted))
                 {
                     try
                     {
